@@ -529,7 +529,7 @@ namespace DragonBossFight3D
                     state = BossState.OffendedFlyAway;
                     // Yaw is set to face the player. Since OffendedFlyAway subtracts the facing
                     // direction, the dragon moves away from the player.
-                    dragonYaw = angToPlayer + (float)Math.PI;
+                    dragonYaw = angToPlayer;
                     Shout("НУ И ИДИ ТЫ! БОЛЬШЕ НЕ ПОДОЙДУ!", 999f);
                 }
             }

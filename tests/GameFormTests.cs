@@ -135,4 +135,28 @@ namespace DragonBossFight3D.Tests
             }
         }
     }
+
+    public class LowHpTests : FormTest
+    {
+        [Fact]
+        public void LowHp_OutrunChaseFor6_5s_DragonFliesAwayFromPlayer()
+        {
+            State = BossState.HugChase;
+            this["hugChaseTimer"] = 0.01f;
+            Set("playerPos", new Vec3(0, 0, 10));
+            Set("dragonPos", new Vec3(0, 0, 0));
+
+            UpdateDragon(0.02f);
+            Assert.Equal(BossState.OffendedFlyAway, State);
+            Vec3 before = Get<Vec3>("dragonPos");
+            for (int i = 0; i < 30; i++)
+            {
+                UpdateDragon(0.02f);
+                Vec3 now = Get<Vec3>("dragonPos");
+                Assert.True((Get<Vec3>("playerPos") - now).LengthXZ() > (Get<Vec3>("playerPos") - before).LengthXZ(), "frame " + i + " closes in");
+                Assert.True(now.Y > before.Y);
+                before = now;
+            }
+        }
+    }
 }
