@@ -136,8 +136,303 @@ namespace DragonBossFight3D.Tests
         }
     }
 
+    public class LookTests : FormTest
+    {
+        [Fact]
+        public void Look_MouseAndArrowsTurn_EscReleasesAndClickCaptures()
+        {
+            Assert.True(Get<bool>("mouseCaptured"));
+            this["playerYaw"] = 0f;
+            this["playerPitch"] = 0f;
+            int cx = Form.ClientSize.Width / 2, cy = Form.ClientSize.Height / 2;
+
+            Call("OnMouseMoveHandler", Form, new MouseEventArgs(MouseButtons.None, 0, cx + 50, cy - 1000, 0));
+            Near(0.16, this["playerYaw"]);
+            Near(1.25, this["playerPitch"]);
+
+            Hold("Left", delegate { UpdatePlayer(0.1f); });
+            Near(0.16 - 0.22, this["playerYaw"]);
+            Hold("Down", delegate { UpdatePlayer(0.1f); });
+            Near(1.25 - 0.16, this["playerPitch"]);
+
+            Hold("Escape", GameTick);
+            Assert.False(Get<bool>("mouseCaptured"));
+            Click();
+            Assert.True(Get<bool>("mouseCaptured"));
+            Assert.Equal(0f, this["swordSwing"]);
+        }
+    }
+
+    public class MoveTests : FormTest
+    {
+        [Fact]
+        public void Move_WalkAlongView_JumpLands_ArenaHolds()
+        {
+            this["playerYaw"] = (float)(Math.PI / 2);
+            Set("playerPos", new Vec3(0, 0, 0));
+            Hold("w", delegate { UpdatePlayer(0.05f); });
+            Vec3 p = Get<Vec3>("playerPos");
+            Near(13.5 * 0.05, p.X);
+            Near(0, p.Z);
+
+            Hold("space", delegate { UpdatePlayer(0.02f); });
+            float top = 0f;
+            for (int i = 0; i < 100; i++)
+            {
+                UpdatePlayer(0.02f);
+                top = Math.Max(top, Get<Vec3>("playerPos").Y);
+            }
+            Assert.True(top > 2f, "jump height " + top);
+            Assert.Equal(0f, Get<Vec3>("playerPos").Y);
+
+            Set("playerPos", new Vec3(41.9f, 0, 0));
+            Hold("w", delegate { UpdatePlayer(0.05f); });
+            Near(42, Get<Vec3>("playerPos").LengthXZ());
+        }
+
+        [Fact]
+        public void Move_ShiftDashesWhileWalking_OnlyWithThirtyStamina()
+        {
+            this["playerYaw"] = 0f;
+            Set("playerPos", new Vec3(0, 0, 0));
+            Hold("shift w", delegate { UpdatePlayer(0.01f); });
+            Near(70, this["stamina"]);
+            Near(0.24, this["dashTimer"]);
+            Near(0.35, this["invulnTimer"]);
+            Near(0.29, Get<Vec3>("playerPos").Z);
+
+            this["dashTimer"] = 0f;
+            Hold("shift", delegate { UpdatePlayer(0.01f); });
+            Assert.Equal(0f, this["dashTimer"]);
+
+            this["stamina"] = 29.9f;
+            Set("playerPos", new Vec3(0, 0, 0));
+            Hold("shift w", delegate { UpdatePlayer(0.01f); });
+            Assert.Equal(0f, this["dashTimer"]);
+            Near(0.135, Get<Vec3>("playerPos").Z);
+        }
+    }
+
+    public class AttackTests : FormTest
+    {
+        public AttackTests()
+        {
+            this["playerYaw"] = 0f;
+            Set("playerPos", new Vec3(0, 0, 0));
+            Set("dragonPos", new Vec3(0, 0, 5));
+        }
+
+        [Fact]
+        public void Attack_FEnterOrClickHitInFront_28Or45InDash_SecondSwingWaits()
+        {
+            Hold("f", delegate { UpdatePlayer(0.001f); });
+            Assert.Equal(422f, this["dragonHp"]);
+            Hold("Return", delegate { UpdatePlayer(0.001f); });
+            Assert.Equal(422f, this["dragonHp"]);
+
+            this["swordSwing"] = 0f;
+            Hold("Return", delegate { UpdatePlayer(0.001f); });
+            Assert.Equal(394f, this["dragonHp"]);
+
+            this["swordSwing"] = 0f;
+            this["dashTimer"] = 0.1f;
+            Click();
+            Assert.Equal(349f, this["dragonHp"]);
+        }
+
+        [Fact]
+        public void Attack_MissesBehindOutOfReachOrHigh()
+        {
+            foreach (Vec3 at in new[] { new Vec3(0, 0, -5), new Vec3(0, 0, 9), new Vec3(0, 5, 5) })
+            {
+                Set("dragonPos", at);
+                this["swordSwing"] = 0f;
+                TryAttack();
+                Assert.Equal(1f, this["swordSwing"]);
+                Assert.Equal(450f, this["dragonHp"]);
+            }
+        }
+
+        [Fact]
+        public void Attack_LastBlowWins_PlayerNoLongerHurt()
+        {
+            this["dragonHp"] = 20f;
+            TryAttack();
+            Assert.True(Get<bool>("victory"));
+            Assert.Equal(0f, this["dragonHp"]);
+            DamagePlayer(50f);
+            Assert.Equal(100f, this["playerHp"]);
+        }
+    }
+
+    public class DragonTests : FormTest
+    {
+        private BossState PickAt(float distance, int roll)
+        {
+            Set("playerPos", new Vec3(0, 0, 0));
+            Set("dragonPos", new Vec3(0, 0, distance));
+            Set("rnd", new Roll(roll));
+            State = BossState.Stalk;
+            this["stateTimer"] = 2.39f;
+            UpdateDragon(0.02f);
+            return State;
+        }
+
+        [Fact]
+        public void Dragon_StalkPicksAfter2_4sByDistanceAndRoll()
+        {
+            Set("rnd", new Roll(0));
+            this["stateTimer"] = 2.37f;
+            UpdateDragon(0.02f);
+            Assert.Equal(BossState.Stalk, State);
+
+            Assert.Equal(BossState.FireBreath, PickAt(13f, 37));
+            Assert.Equal(BossState.GrabDash, PickAt(13f, 38));
+            Near(-25, Get<Vec3>("dragonVel").Z);
+            Assert.Equal(BossState.FlyUp, PickAt(13f, 72));
+            Assert.Equal(BossState.GrabDash, PickAt(15f, 0));
+            Assert.Equal(BossState.FlyUp, PickAt(11f, 50));
+        }
+
+        [Fact]
+        public void Dragon_FlyUpToAirAttack_DiveHurtsWithin6_5()
+        {
+            Set("playerPos", new Vec3(0, 0, 0));
+            Set("dragonPos", new Vec3(0, 0, 10));
+            State = BossState.FlyUp;
+            for (int i = 0; i < 50 && State == BossState.FlyUp; i++) UpdateDragon(0.05f);
+            Assert.Equal(BossState.AirAttack, State);
+            Assert.Equal(12f, Get<Vec3>("dragonPos").Y);
+
+            this["stateTimer"] = 2.59f;
+            UpdateDragon(0.02f);
+            Assert.Equal(BossState.Dive, State);
+            for (int i = 0; i < 100 && State == BossState.Dive; i++) UpdateDragon(0.02f);
+            Assert.Equal(BossState.Stalk, State);
+            Assert.Equal(78f, this["playerHp"]);
+
+            // A dive aimed at the player who then runs off lands harmlessly.
+            this["invulnTimer"] = 0f;
+            Set("dragonPos", new Vec3(0, 12, 10));
+            Set("dragonVel", new Vec3(0, -32, 0));
+            State = BossState.Dive;
+            for (int i = 0; i < 100 && State == BossState.Dive; i++) UpdateDragon(0.02f);
+            Assert.Equal(BossState.Stalk, State);
+            Assert.Equal(78f, this["playerHp"]);
+        }
+
+        [Fact]
+        public void Dragon_FireBreathHurtsWithin15_5AfterWindUp_WaitsOutInvulnerability()
+        {
+            Set("playerPos", new Vec3(0, 0, 0));
+            Set("dragonPos", new Vec3(0, 0, 10));
+            State = BossState.FireBreath;
+            UpdateDragon(0.3f);
+            Assert.Equal(100f, this["playerHp"]);
+            UpdateDragon(0.1f);
+            Assert.Equal(84f, this["playerHp"]);
+            UpdateDragon(0.1f);
+            Assert.Equal(84f, this["playerHp"]);
+
+            this["invulnTimer"] = 0f;
+            Set("dragonPos", new Vec3(0, 0, 16));
+            UpdateDragon(0.1f);
+            Assert.Equal(84f, this["playerHp"]);
+        }
+    }
+
+    public class GrabTests : FormTest
+    {
+        public GrabTests()
+        {
+            Set("playerPos", new Vec3(0, 0, 0));
+            Set("dragonPos", new Vec3(0, 0, 3));
+            this["dragonYaw"] = (float)Math.PI;
+            State = BossState.GrabDash;
+        }
+
+        [Fact]
+        public void Grab_DashHoldsLowVulnerablePlayer_SpaceFrees()
+        {
+            Set("playerPos", new Vec3(0, 2.5f, 0));
+            UpdateDragon(0.001f);
+            Assert.Equal(BossState.GrabDash, State);
+            Set("playerPos", new Vec3(0, 0, 0));
+            this["invulnTimer"] = 0.3f;
+            UpdateDragon(0.001f);
+            Assert.Equal(BossState.GrabDash, State);
+
+            this["invulnTimer"] = 0f;
+            UpdateDragon(0.001f);
+            Assert.Equal(BossState.Grabbed, State);
+            UpdateDragon(0.001f);
+            Assert.Equal(88f, this["playerHp"]);
+            UpdatePlayer(0.001f);
+            Vec3 p = Get<Vec3>("playerPos");
+            Near(0.8, p.Z);
+            Near(4.4, p.Y);
+
+            Hold("space", delegate { UpdatePlayer(0.8f); });
+            Assert.Equal(BossState.Stalk, State);
+            Near(1.2, this["invulnTimer"]);
+            Assert.Equal(0f, Get<Vec3>("playerPos").Y);
+            Assert.Equal("ВЫРВАЛСЯ?! НУ ДЕРЖИСЬ!", Get<string>("bossShout"));
+        }
+
+        [Fact]
+        public void Grab_FourSwingsFree_ElseEndsAfter2_6s()
+        {
+            State = BossState.Grabbed;
+            for (int i = 0; i < 4; i++)
+            {
+                this["swordSwing"] = 0f;
+                TryAttack();
+            }
+            UpdatePlayer(0.001f);
+            Assert.Equal(BossState.Stalk, State);
+
+            State = BossState.Grabbed;
+            this["stateTimer"] = 2.59f;
+            UpdateDragon(0.02f);
+            Assert.Equal(BossState.Stalk, State);
+            Assert.Equal(0f, Get<Vec3>("dragonPos").Y);
+        }
+    }
+
     public class LowHpTests : FormTest
     {
+        [Fact]
+        public void LowHp_StartsHugChase_CatchGivesHugging()
+        {
+            this["playerHp"] = 36f;
+            DamagePlayer(12f);
+            Assert.Equal(BossState.HugChase, State);
+            Assert.Equal(24f, this["playerHp"]);
+            Assert.Equal(6.5f, this["hugChaseTimer"]);
+
+            State = BossState.Stalk;
+            this["invulnTimer"] = 0f;
+            this["playerHp"] = 10f;
+            DamagePlayer(28f);
+            Assert.Equal(5f, this["playerHp"]);
+            this["invulnTimer"] = 0f;
+            DamagePlayer(10f);
+            Assert.Equal(0f, this["invulnTimer"]);
+
+            Set("playerPos", new Vec3(0, 0, 0));
+            Set("dragonPos", new Vec3(3, 0, 0));
+            UpdateDragon(0.01f);
+            Assert.Equal(BossState.Hugging, State);
+            Assert.Equal(0.00000000001f, this["playerHp"]);
+            TryAttack();
+            Assert.Equal(0f, this["swordSwing"]);
+
+            this["playerYaw"] = 2f;
+            UpdatePlayer(0.01f);
+            Vec3 look = Get<Vec3>("dragonPos") - Get<Vec3>("playerPos");
+            Near(Math.Atan2(look.X, look.Z), this["playerYaw"]);
+        }
+
         [Fact]
         public void LowHp_OutrunChaseFor6_5s_DragonFliesAwayFromPlayer()
         {
@@ -157,6 +452,37 @@ namespace DragonBossFight3D.Tests
                 Assert.True(now.Y > before.Y);
                 before = now;
             }
+        }
+    }
+
+    public class RestartTests : FormTest
+    {
+        [Fact]
+        public void Restart_RPutsEveryValueBack_MouseCaptured()
+        {
+            string[] fields = { "playerPos", "playerVy", "playerYaw", "playerPitch", "playerHp", "stamina", "dashTimer",
+                "invulnTimer", "swordSwing", "hurtFlash", "dragonPos", "dragonVel", "dragonYaw", "dragonHp", "state",
+                "stateTimer", "grabEscapeProgress", "hugChaseTimer", "flyAwayAlpha", "bossShout", "shoutTimer", "victory" };
+            object[] start = Array.ConvertAll(fields, Get<object>);
+
+            Set("playerPos", new Vec3(5, 1, 5));
+            Set("dragonPos", new Vec3(-3, 2, 7));
+            Set("dragonVel", new Vec3(1, 1, 1));
+            foreach (string f in new[] { "playerVy", "playerYaw", "playerPitch", "playerHp", "stamina", "dashTimer", "invulnTimer",
+                "swordSwing", "hurtFlash", "dragonYaw", "dragonHp", "stateTimer", "grabEscapeProgress", "hugChaseTimer",
+                "flyAwayAlpha", "shoutTimer" })
+                this[f] = 3f;
+            State = BossState.Hugging;
+            Set("bossShout", "x");
+            Set("victory", true);
+            Call("SpawnParticles", new Vec3(0, 0, 0), Color.Red, 5, 1f, null, 0.7f);
+            Call("ReleaseMouse");
+
+            Hold("r", GameTick);
+            for (int i = 0; i < fields.Length; i++)
+                Assert.True(Equals(start[i], Get<object>(fields[i])), fields[i]);
+            Assert.Empty(Get<System.Collections.Generic.List<Particle>>("particles"));
+            Assert.True(Get<bool>("mouseCaptured"));
         }
     }
 }
