@@ -366,6 +366,7 @@ namespace DragonBossFight3D
                     // On escape the player is dropped back to the ground and given 1.2 s of
                     // invulnerability so they are not grabbed again right away.
                     playerPos.Y = 0;
+                    dragonPos.Y = 0f;
                     Shout("ВЫРВАЛСЯ?! НУ ДЕРЖИСЬ!", 2.5f);
                 }
             }
