@@ -76,13 +76,13 @@ namespace DragonBossFight3D
             playerVy = 0;
             playerYaw = 0f;       // смотрит в +Z (на дракона)
             playerPitch = 0.05f;  // чуть вверх
-            playerHp = 100;
+            playerHp = maxPlayerHp;
 
             // Инициализация дракона
             dragonPos = new Vec3(0, 0, 18);
             dragonVel = new Vec3(0, 0, 0);
             dragonYaw = (float)Math.PI;
-            dragonHp = 450;
+            dragonHp = maxDragonHp;
 
             // Колонны по кругу
             for (int i = 0; i < 8; i++)
