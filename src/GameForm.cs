@@ -990,9 +990,8 @@ namespace DragonBossFight3D
             // Дальние полигоны рисуются первыми (художественный алгоритм)
             finalPolys.Sort(delegate (Poly3D a, Poly3D b) { return b.Depth.CompareTo(a.Depth); });
 
-            foreach (Poly3D poly in finalPolys)
+            foreach (Poly3D p in finalPolys)
             {
-                Poly3D p = poly;
                 PointF[] pointsArray = new PointF[p.V.Length];
                 for (int i = 0; i < p.V.Length; i++)
                 {
