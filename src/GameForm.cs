@@ -221,16 +221,16 @@ namespace DragonBossFight3D
             Vec3 forward = new Vec3((float)Math.Sin(playerYaw), 0, (float)Math.Cos(playerYaw));
 
             // Хитбокс дракона
-            Vec3 toB = dragonPos + new Vec3(0, 1.5f, 0) - (playerPos + new Vec3(0, 1.5f, 0));
-            float dist = toB.Length();
+            Vec3 toDragon = dragonPos + new Vec3(0, 1.5f, 0) - (playerPos + new Vec3(0, 1.5f, 0));
+            float dist = toDragon.Length();
 
             // The hit needs to be in range and with the dragon close to the ground. Blows cannot
             // land while it is airborne high.
             if (dist < 8.5f && dragonPos.Y < 4.5f)
             {
                 // Dot product: насколько ты прямо смотришь на дракона
-                Vec3 toBNorm = toB.Normalize();
-                float dot = forward.X * toBNorm.X + forward.Z * toBNorm.Z;
+                Vec3 toDragonNorm = toDragon.Normalize();
+                float dot = forward.X * toDragonNorm.X + forward.Z * toDragonNorm.Z;
 
                 // This is the cosine of the horizontal angle to the dragon. 0.35 allows about ±70°
                 // off center.
