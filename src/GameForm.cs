@@ -1044,7 +1044,7 @@ namespace DragonBossFight3D
             g.DrawLine(Pens.White, cx - 8, cy, cx + 8, cy);
             g.DrawLine(Pens.White, cx, cy - 8, cx, cy + 8);
 
-            // 10. ИНТЕРФЕЙС (HUD)
+            // 7. ИНТЕРФЕЙС (HUD)
             DrawHUD(g, w, h);
         }
 
@@ -1053,7 +1053,7 @@ namespace DragonBossFight3D
             if (state == BossState.Hugging) return;
 
             // The blade rests at −0.35 rad. sin(swing·π) peaks at swing 0.5, so the blade sweeps
-            // out and back once as swingSwing drops from 1 to 0.
+            // out and back once as swordSwing drops from 1 to 0.
             float angle = -0.35f + (float)Math.Sin(swordSwing * Math.PI) * 1.45f;
             float bobX = (float)Math.Cos(walkBob * 0.5f) * 12f;
             float bobY = Math.Abs((float)Math.Sin(walkBob * 0.5f)) * 12f;
